@@ -1,0 +1,9 @@
+namespace RUCS2017DatasourceOpenDental
+{
+    public class OpenDentalDatasourceSettings
+    {
+        public string DeveloperApiKey { get; set; } = "";
+
+        public string CustomApiKey { get; set; } = "";
+    }
+}
