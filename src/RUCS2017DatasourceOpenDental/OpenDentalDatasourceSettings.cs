@@ -5,5 +5,7 @@ namespace RUCS2017DatasourceOpenDental
         public string DeveloperApiKey { get; set; } = "";
 
         public string CustomApiKey { get; set; } = "";
+
+        public string PatientUrl { get; set; } = "";
     }
 }

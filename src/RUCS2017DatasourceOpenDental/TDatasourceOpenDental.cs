@@ -88,7 +88,7 @@ namespace RUCS2017DatasourceOpenDental
 
         protected void GetPatientResponse()
         {
-            var request = (HttpWebRequest)WebRequest.Create(mPatientUrl);
+            var request = (HttpWebRequest)WebRequest.Create(String.IsNullOrEmpty(mSettings.PatientUrl) ? mPatientUrl : mSettings.PatientUrl);
 
             request.Headers[HttpRequestHeader.Authorization] = String.Format("ODFHIR {0}", mSettings.DeveloperApiKey + "/" + mSettings.CustomApiKey);
             request.Accept = "application/json";
