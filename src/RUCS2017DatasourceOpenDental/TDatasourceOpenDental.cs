@@ -48,7 +48,7 @@ namespace RUCS2017DatasourceOpenDental
                                 break;
                             }
                         }
-                        var patientAddress = ((entry.resource.address != null) && (entry.resource.address.Count > 0)) ? (String.Join(" ", entry.resource.address[0].line.ToArray()) ?? "") : "";
+                        var patientAddress = ((entry.resource.address != null) && (entry.resource.address.Count > 0)) ? (String.Join(" ", (entry.resource.address[0].line ?? new List<string>()).ToArray()) ?? "") : "";
                         var patientCity = ((entry.resource.address != null) && (entry.resource.address.Count > 0)) ? (entry.resource.address[0].city ?? "") : "";
                         var patientCountry = ((entry.resource.address != null) && (entry.resource.address.Count > 0)) ? (entry.resource.address[0].country ?? "") : "";
                         var i = entry.resource.id.ToString();

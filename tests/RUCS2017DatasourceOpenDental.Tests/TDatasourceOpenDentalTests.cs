@@ -15,7 +15,8 @@ namespace RUCS2017DatasourceOpenDental.Tests
             + "'telecom':[{'system':'phone','value':'555-0101'},{'system':'email','value':'ann@example.com'},{'system':'phone','value':'555-0102'},"
             + "{'system':'phone','value':'555-0101'},{'system':'email','value':'lee@example.com'}],"
             + "'address':[{'line':['1 Main St','Apt 2'],'city':'Salem','country':'US'}],'managingOrganization':{'display':'Smile Dental'}},"
-            + "{'resourceType':'Patient','id':'8','telecom':[{'system':'email','value':'np@example.com'}]}," + mPhoneOnly + "]";
+            + "{'resourceType':'Patient','id':'8','telecom':[{'system':'email','value':'np@example.com'}]}," + mPhoneOnly + ","
+            + "{'resourceType':'Patient','id':'10','telecom':[{'system':'phone','value':'555-0110'}],'address':[{'city':'Salem','country':'US'}]}]";
 
         private readonly TDatasourceOpenDental mDatasource = new TDatasourceOpenDental();
         private readonly List<string> mLog = new List<string>();
@@ -49,14 +50,15 @@ namespace RUCS2017DatasourceOpenDental.Tests
             Initialize(mPatients);
             Assert.Equal(new[] { "Id NUMBER", "Phone PHONE", "Name TEXT", "Organization ORGANIZATION", "Email EMAIL", "Address ADDRESS", "City CITY", "Country COUNTRY" },
                 mDatasource.Fields.Select(aField => aField.Identifier + " " + aField.FieldType));
-            Assert.Equal(3, mDatasource.Total);
+            Assert.Equal(4, mDatasource.Total);
             var rows = new List<string[]>();
             Assert.False(mDatasource.GetData(100, rows));
             Assert.Equal(new[]
             {
                 "7|555-0101|Ann Lee|Smile Dental|ann@example.com|1 Main St Apt 2|Salem|US",
                 "7|555-0102|Ann Lee|Smile Dental|ann@example.com|1 Main St Apt 2|Salem|US",
-                "9|555-0109||||||"
+                "9|555-0109||||||",
+                "10|555-0110|||||Salem|US"
             }, rows.Select(aRow => String.Join("|", aRow)));
         }
 
@@ -69,7 +71,7 @@ namespace RUCS2017DatasourceOpenDental.Tests
             Assert.True(mDatasource.GetData(2, first));
             Assert.False(mDatasource.GetData(2, last));
             Assert.Equal(new[] { "555-0101", "555-0102" }, first.Select(aRow => aRow[1]));
-            Assert.Equal(new[] { "555-0109" }, last.Select(aRow => aRow[1]));
+            Assert.Equal(new[] { "555-0109", "555-0110" }, last.Select(aRow => aRow[1]));
         }
 
         // settings
