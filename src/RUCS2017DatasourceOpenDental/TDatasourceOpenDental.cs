@@ -51,12 +51,12 @@ namespace RUCS2017DatasourceOpenDental
                         var patientAddress = ((entry.resource.address != null) && (entry.resource.address.Count > 0)) ? (String.Join(" ", (entry.resource.address[0].line ?? new List<string>()).ToArray()) ?? "") : "";
                         var patientCity = ((entry.resource.address != null) && (entry.resource.address.Count > 0)) ? (entry.resource.address[0].city ?? "") : "";
                         var patientCountry = ((entry.resource.address != null) && (entry.resource.address.Count > 0)) ? (entry.resource.address[0].country ?? "") : "";
-                        var i = entry.resource.id.ToString();
+                        var patientId = entry.resource.id.ToString();
                         foreach (var phone in uniquePatientPhones)
                         {
                             if (!String.IsNullOrEmpty(phone))
                             {
-                                aList.Add(new string[] { i, phone, name, organization, patientEmail, patientAddress, patientCity, patientCountry });
+                                aList.Add(new string[] { patientId, phone, name, organization, patientEmail, patientAddress, patientCity, patientCountry });
                             }
                         }
                     }
