@@ -48,7 +48,7 @@ namespace RUCS2017DatasourceOpenDental
                                 break;
                             }
                         }
-                        var patientAddress = ((entry.resource.address != null) && (entry.resource.address.Count > 0)) ? (String.Join(" ", (entry.resource.address[0].line ?? new List<string>()).ToArray()) ?? "") : "";
+                        var patientAddress = ((entry.resource.address != null) && (entry.resource.address.Count > 0)) ? String.Join(" ", entry.resource.address[0].line ?? new List<string>()) : "";
                         var patientCity = ((entry.resource.address != null) && (entry.resource.address.Count > 0)) ? (entry.resource.address[0].city ?? "") : "";
                         var patientCountry = ((entry.resource.address != null) && (entry.resource.address.Count > 0)) ? (entry.resource.address[0].country ?? "") : "";
                         var patientId = entry.resource.id.ToString();
@@ -98,7 +98,7 @@ namespace RUCS2017DatasourceOpenDental
             try
             {
                 FireLogEvent(TDatasourceLogLevelEnum.Debug, String.Format("OpenDental GetPatientResponse() http query started. ({0})", DateTime.Now.ToLongTimeString()));
-                using (var response = (HttpWebResponse)request.GetResponse())
+                using (var response = request.GetResponse())
                 {
                     using (var sr = new StreamReader(response.GetResponseStream()))
                     {
@@ -132,7 +132,7 @@ namespace RUCS2017DatasourceOpenDental
                             extra = " " + reader.ReadToEnd();
                         }
                     }
-                    FireLogEvent(TDatasourceLogLevelEnum.Debug, String.Format("OpenDental GetPatientResponse() raised webexception [{0}:{1}]{2} ({3})", response.StatusCode.ToString(), webex.Message, extra, DateTime.Now.ToLongTimeString()));
+                    FireLogEvent(TDatasourceLogLevelEnum.Debug, String.Format("OpenDental GetPatientResponse() raised webexception [{0}:{1}]{2} ({3})", response.StatusCode, webex.Message, extra, DateTime.Now.ToLongTimeString()));
                     throw;
                 }
                 else
